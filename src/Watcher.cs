@@ -186,11 +186,9 @@ namespace USBENC
                                     String logFile = null;
                                     if (!Util.isLite && Util.SAVE_LOG)
                                     {
-                                        // The return value is discarded here, so logFile stays
-                                        // null and the Equals call throws into the empty catch.
-                                        // The failure line is therefore only reached when logging
-                                        // is off, and then it is skipped anyway.
-                                        Util.GetIniFileKey(false, Util.INI_LOGF, "log_file", "");
+                                        // The log file is worked out as in the loop above, so the
+                                        // failure line below is written while logging is on.
+                                        logFile = Util.GetIniFileKey(false, Util.INI_LOGF, "log_file", "");
                                         if (logFile.Equals(""))
                                         {
                                             logFile = Util.LOG_DIRC;
@@ -485,8 +483,8 @@ namespace USBENC
                             try
                             {
                                 // The stored password is text-encoded in the ini and decoded here.
-                                // It goes on the command line unquoted, so a password containing
-                                // spaces would split into several arguments.
+                                // It is quoted like the path, so a password containing spaces
+                                // stays one argument.
                                 String pass = Util.DecodeText(Util.GetIniFileKey(true, Util.INI_FILE, "password", "00000000"), "<PASSWORD_CRYPT_KEY>");
 
                                 lock (lockEncTable)
@@ -504,7 +502,7 @@ namespace USBENC
                                 psi.RedirectStandardOutput = true;
                                 psi.UseShellExecute = false;
                                 psi.CreateNoWindow = false;
-                                psi.Arguments = "-d -e " + pass + " " + QuoteArgument(sFilePath);
+                                psi.Arguments = "-d -e " + QuoteArgument(pass) + " " + QuoteArgument(sFilePath);
                                 process = Process.Start(psi);
                                 // Stdout is read to the end before WaitForExit to avoid the
                                 // pipe-buffer deadlock. The "Error" result is later overridden by
