@@ -179,12 +179,12 @@ static unsigned key_names(const char *t, size_t len, const char *app, char *buf,
         {
             continue;
         }
-        if (size < 2 || used + name.n + 1 > size - 1)
+        if (size < 2 || used + name.n + 2 > size)
         {
             /* Cut short as on Windows: the list ends at size - 2. */
             if (size >= 2)
             {
-                memcpy(buf + used, name.s, size - 2 - used);
+                memcpy(buf + used, name.s, used < size - 2 ? size - 2 - used : 0);
                 buf[size - 2] = '\0';
                 buf[size - 1] = '\0';
             }
