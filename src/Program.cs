@@ -57,6 +57,12 @@ namespace USBENC
                         globalSyncExec();
                     }
                 }
+                catch (AbandonedMutexException)
+                {
+                    // A previous instance ended without releasing the mutex, which now belongs
+                    // to this thread, so this is no multiple launch.
+                    globalSyncExec();
+                }
                 finally
                 {
                     mutexObject.ReleaseMutex();

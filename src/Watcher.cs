@@ -54,7 +54,7 @@ namespace USBENC
             /// <summary>
             /// Single long-lived worker. It pops queued paths, filters them, and starts one Encode
             /// thread per accepted file. The stack is pushed from watcher event threads and popped
-            /// here, with no lock around it.
+            /// here, each under a lock on the stack.
             /// </summary>
             private class EncWait
             {
@@ -91,7 +91,10 @@ namespace USBENC
 
                                 dlg.SetShow(iDlgCount != 0);
 
-                                file = new FileInfo(stack.Pop());
+                                lock (stack)
+                                {
+                                    file = new FileInfo(stack.Pop());
+                                }
                                 // Skips the properties file, files already carrying the encrypted,
                                 // directory or temp extensions, and system files. Without this,
                                 // the encryptor's own output and temp files would be queued again.
@@ -161,7 +164,10 @@ namespace USBENC
                             Thread.Sleep(500);
                             // Thread.Sleep runs first, so the stack is only trimmed after the
                             // queue has drained and the idle pause is over.
-                            stack.TrimExcess();
+                            lock (stack)
+                            {
+                                stack.TrimExcess();
+                            }
                         }
                         catch
                         {
@@ -172,7 +178,10 @@ namespace USBENC
                                 // If file is still null, this throws and control goes to the log
                                 // path below instead.
                                 Thread.Sleep(10000);
-                                stack.Push(file.FullName);
+                                lock (stack)
+                                {
+                                    stack.Push(file.FullName);
+                                }
                             }
                             catch (Exception ex)
                             {
@@ -233,7 +242,10 @@ namespace USBENC
                 {
                     try
                     {
-                        stack.Push(path);
+                        lock (stack)
+                        {
+                            stack.Push(path);
+                        }
                     }
                     catch (Exception e)
                     {
@@ -296,10 +308,11 @@ namespace USBENC
 
                 public void runEncode()
                 {
-                    // threadCount, iDlgCount and iEncCount are changed with ++/-- outside any
-                    // lock, so concurrent threads can lose updates.
-                    Watcher.threadCount++;
+                    // threadCount, iDlgCount and iEncCount are changed with Interlocked, so
+                    // concurrent threads lose no updates.
+                    Interlocked.Increment(ref Watcher.threadCount);
                     bool bLog = false;
+                    bool bEnc = false;
                     try
                     {
                         // The file may still be open by whatever is copying it in. Giving up here
@@ -448,8 +461,11 @@ namespace USBENC
                             // Counts files between the decision and the end of processing. While
                             // it is non-zero, the shared progress dialog stays shown. It is
                             // decremented in the finally block below.
-                            Watcher.iDlgCount++;
+                            Interlocked.Increment(ref Watcher.iDlgCount);
                             dlg.SetShow(iDlgCount != 0);
+                            // The decision is kept for this file, as isEnc may change once the
+                            // lock is released.
+                            bEnc = isEnc;
                         }
 
                         try
@@ -457,7 +473,7 @@ namespace USBENC
                             // Setting "1" or a declined prompt means the file is left as is and
                             // only logged as a copy. The 3 s pause keeps the progress dialog
                             // visible.
-                            if (inquire.Equals("1") || !isEnc)
+                            if (inquire.Equals("1") || !bEnc)
                             {
                                 if (!Util.isLite && Util.SAVE_LOG)
                                 {
@@ -494,7 +510,7 @@ namespace USBENC
                                     // instead of running the encryptor twice.
                                     Watcher.encTable.Add(sFilePath, Util.GetNowTime("yyyy/MM/dd HH:mm:ss"));
                                 }
-                                Watcher.iEncCount++;
+                                Interlocked.Increment(ref Watcher.iEncCount);
 
                                 psi = new ProcessStartInfo();
                                 psi.FileName = Util.USBENC;
@@ -520,10 +536,14 @@ namespace USBENC
                             {
                                 // Frees the concurrency slot even when the process fails to start.
                                 // Without this, the wait loop above would block forever.
-                                Watcher.iEncCount--;
+                                Interlocked.Decrement(ref Watcher.iEncCount);
                                 lock (lockEncTable)
                                 {
                                     Watcher.encTable.Remove(sFilePath);
+                                }
+                                if (process != null)
+                                {
+                                    process.Dispose();
                                 }
                             }
 
@@ -559,7 +579,7 @@ namespace USBENC
                         }
                         finally
                         {
-                            Watcher.iDlgCount--;
+                            Interlocked.Decrement(ref Watcher.iDlgCount);
                         }
                     }
                     catch
@@ -591,7 +611,7 @@ namespace USBENC
                     }
                     finally
                     {
-                        Watcher.threadCount--;
+                        Interlocked.Decrement(ref Watcher.threadCount);
                     }
                     // Prunes entries whose start-time value is null or empty. Entries added above
                     // always carry a timestamp.
@@ -632,11 +652,18 @@ namespace USBENC
                 {
                     if (DialogResult.Yes.Equals(MessageBox.Show(message, title, mbb, mbi)))
                     {
-                        // Deletion is repeated until the file is gone. If the delete keeps failing
-                        // because the file is locked, File.Delete throws and ends the thread.
-                        while (File.Exists(sFilePath))
+                        // Deletion is repeated until the file is gone. If the file is locked or
+                        // read-only, File.Delete throws and the file is left as it is.
+                        try
                         {
-                            File.Delete(sFilePath);
+                            while (File.Exists(sFilePath))
+                            {
+                                File.Delete(sFilePath);
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine(e.ToString());
                         }
                     }
                 }
@@ -897,10 +924,6 @@ namespace USBENC
                                                 continue;
                                             }
                                         }
-                                        // The one-time request is used up by the first drive that
-                                        // reaches this point in the scan.
-                                        onceCheckFdd = false;
-
                                         //非ReadyならNextファイルへ
                                         if (!drive.IsReady)
                                         {
@@ -1009,6 +1032,8 @@ namespace USBENC
                                         Thread.Sleep(500);
                                     }
                                 }
+                                // The one-time request is used up once the whole scan is done.
+                                onceCheckFdd = false;
 
                                 // 削除されたドライブリストの除去
                                 it = driveList.ToArray().GetEnumerator();

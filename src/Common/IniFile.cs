@@ -120,6 +120,11 @@ namespace USBENC.Common
       byte[] retVal = new byte[1024];
       // A null key name returns every key name in the section, each ended by a NUL character.
       uint ret = Win32API.GetPrivateProfileStringByByteArray(APP_NAME, null, "default", retVal, (uint)retVal.Length, INI_FILE);
+      // A section without keys returns zero, so the table stays empty.
+      if (ret == 0)
+      {
+        return ht;
+      }
 
       // One less than the returned count drops the final NUL before splitting.
       String list = System.Text.Encoding.Default.GetString(retVal, 0, (int)ret - 1);

@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using USBENC.Appli;
 using USBENC.Common;
 using Xunit;
@@ -37,9 +41,67 @@ namespace USBENCPlus.Tests
             type.GetMethod("runEncode").Invoke(enc, null);
         }
 
+        /// <summary>
+        /// Watcher's delete prompt for a name too long to encrypt, answered Yes.
+        /// </summary>
+        private static void DeleteWithPrompt(String path)
+        {
+            Type type = typeof(Watcher).GetNestedType("ShowDialog", BindingFlags.NonPublic);
+            Object prompt = Activator.CreateInstance(type, path, "ファイル/フォルダ名", path, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            timer.Interval = 100;
+            timer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms)
+                {
+                    foreach (Control control in form.Controls)
+                    {
+                        if (control.Text == "Yes")
+                        {
+                            ((Button)control).PerformClick();
+                            return;
+                        }
+                    }
+                }
+            };
+            timer.Start();
+            type.GetMethod("show").Invoke(prompt, null);
+            timer.Dispose();
+        }
+
         private String Log()
         {
             return File.ReadAllText(log, Encoding.GetEncoding(932));
+        }
+
+        [Fact]
+        public void PathsQueuedFromSeveralWatcherThreadsAreAllKept()
+        {
+            Type type = typeof(Watcher).GetNestedType("EncWait", BindingFlags.NonPublic);
+            Object wait = FormatterServices.GetUninitializedObject(type);
+            Stack<String> stack = new Stack<String>();
+            type.GetField("stack", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(wait, stack);
+            Action<String> add = (Action<String>)Delegate.CreateDelegate(typeof(Action<String>), wait, type.GetMethod("add"));
+
+            Thread[] threads = new Thread[4];
+            Barrier start = new Barrier(threads.Length);
+            for (int i = 0; i < threads.Length; i++)
+            {
+                threads[i] = new Thread(() =>
+                {
+                    start.SignalAndWait();
+                    for (int j = 0; j < 100000; j++)
+                    {
+                        add("file");
+                    }
+                });
+                threads[i].Start();
+            }
+            foreach (Thread thread in threads)
+            {
+                thread.Join();
+            }
+            Assert.Equal(400000, stack.Count);
         }
 
         [Fact]
@@ -82,6 +144,11 @@ namespace USBENCPlus.Tests
             RunEncode(longPath, "0", log);
             Assert.True(File.Exists(longPath));
             Assert.Contains("\t失敗\t" + new String('f', 60) + ".txtのフォルダ名もしくはファイル名が長すぎる為暗号化できません。", Log());
+            DeleteWithPrompt(longPath);
+            Assert.False(File.Exists(longPath));
+            // A file that can't be deleted is left, and the program goes on.
+            DeleteWithPrompt("/proc/self/status");
+            Assert.True(File.Exists("/proc/self/status"));
 
             String failing = NewFile("c.txt", 100);
             Directory.CreateDirectory(failing + ".uenc");

@@ -39,6 +39,9 @@ namespace USBENCPlus.Tests
             ini.delKey("inquire");
             Assert.Equal("x", ini.getKeyString("inquire", "x"));
             Assert.Equal("1", other.getKeyString("inquire", "x"));
+
+            other.delKey("inquire");
+            Assert.Empty(other.getKeyList());
         }
 
         [Fact]
