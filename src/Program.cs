@@ -85,7 +85,7 @@ namespace USBENC
         /// </summary>
         private static void globalSyncExec()
         {
-            Boolean retryFlag = Boolean.Parse("true");
+            Boolean retryFlag = true;
 
             do
             {
@@ -114,7 +114,7 @@ namespace USBENC
 
                             // The loop ends only after the watcher has been created. Every
                             // failure, including a taken global mutex, retries.
-                            retryFlag = Boolean.Parse("false");
+                            retryFlag = false;
                         }
                     }
                     finally
