@@ -7,7 +7,7 @@ namespace USBENC
 {
     class Program
     {
-        internal const uint FILE_ATTRIBUTE_DIRECTORY = 0xFFFFFFFF;
+        internal const uint INVALID_FILE_ATTRIBUTES = 0xFFFFFFFF;
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         internal static extern int GetFileAttributes(string name);
