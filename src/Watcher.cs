@@ -24,7 +24,7 @@ namespace USBENC
             private const String lockFile = "USBENC+.lock";
             private const String TMP_FILE_EXT = ".usbenctemp";
             private const String ENC_FILE_EXT = ".uenc";
-            private const String PROPERTY_FILE_EXT = "usbenc.properties";
+            private const String PROPERTY_FILE_NAME = "usbenc.properties";
             private const String ENC_DIRC_EXT = ".osd";
 
             private FileSystemWatcher fsw;
@@ -48,7 +48,7 @@ namespace USBENC
             private int waitTime = 500;
             private bool onceCheckFdd;
 
-            private static ArrayList array = new ArrayList();
+            private static ArrayList stopList = new ArrayList();
             private static ArrayList driveList = null;
 
             /// <summary>
@@ -99,7 +99,7 @@ namespace USBENC
                                 // directory or temp extensions, and system files. Without this,
                                 // the encryptor's own output and temp files would be queued again.
                                 // IndexOf matches anywhere in the name, not only as a suffix.
-                                if (file.Exists && !file.Name.Equals(PROPERTY_FILE_EXT) &&
+                                if (file.Exists && !file.Name.Equals(PROPERTY_FILE_NAME) &&
                                         file.Name.IndexOf(ENC_FILE_EXT) <= -1 && file.Name.IndexOf(ENC_DIRC_EXT) <= -1 &&
                                         file.Name.IndexOf(TMP_FILE_EXT) <= -1 && !Util.isSystemFile(file, FileAttributes.System))
                                 {
@@ -108,7 +108,7 @@ namespace USBENC
                                     // Takes a snapshot so that StopOnce/StartOnce changing the
                                     // list meanwhile cannot break the enumeration. Any path that
                                     // contains a paused directory's full name is skipped.
-                                    stop = array.ToArray().GetEnumerator();
+                                    stop = stopList.ToArray().GetEnumerator();
                                     while (stop.MoveNext())
                                     {
                                         if (file.FullName.IndexOf(stop.Current.ToString()) > -1)
@@ -723,12 +723,12 @@ namespace USBENC
             {
                 // Paths under this directory are skipped by EncWait until StartOnce removes the
                 // same full name. The list is shared and not locked.
-                array.Add(directory.FullName);
+                stopList.Add(directory.FullName);
             }
 
             public static void StartOnce(DirectoryInfo directory)
             {
-                array.Remove(directory.FullName);
+                stopList.Remove(directory.FullName);
             }
 
             /// <summary>
